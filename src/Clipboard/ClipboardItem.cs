@@ -23,3 +23,5 @@ public sealed class ClipboardItem
         ? "[Image]"
         : (Text.Length <= 120 ? Text.Replace("\r", " ").Replace("\n", " ") : Text[..120].Replace("\r", " ").Replace("\n", " ") + "…");
 }
+
+public enum ClipboardItemType { Text, Image }

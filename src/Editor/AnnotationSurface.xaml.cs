@@ -649,7 +649,7 @@ public partial class AnnotationSurface
         var dlg = new Microsoft.Win32.SaveFileDialog
         {
             Filter = "PNG image (*.png)|*.png|JPEG image (*.jpg)|*.jpg|WebP image (*.webp)|*.webp",
-            FilterIndex = settings.DefaultFormat == Settings.ImageFormat.Jpg ? 2 : settings.DefaultFormat == Settings.ImageFormat.Webp ? 3 : 1,
+            FilterIndex = settings.DefaultFormat == Settings.ImageFormat.Jpeg ? 2 : settings.DefaultFormat == Settings.ImageFormat.Webp ? 3 : 1,
             FileName = System.IO.Path.GetFileNameWithoutExtension(FileNaming.NewScreenshotPath(settings.SaveFolder, settings.DefaultFormat)),
             InitialDirectory = Directory.Exists(settings.SaveFolder) ? settings.SaveFolder : null,
         };
@@ -661,7 +661,7 @@ public partial class AnnotationSurface
         string ext = System.IO.Path.GetExtension(dlg.FileName).ToLowerInvariant();
         var format = ext switch
         {
-            ".jpg" or ".jpeg" => Settings.ImageFormat.Jpg,
+            ".jpg" or ".jpeg" => Settings.ImageFormat.Jpeg,
             ".webp" => Settings.ImageFormat.Webp,
             _ => Settings.ImageFormat.Png,
         };

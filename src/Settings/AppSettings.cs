@@ -55,5 +55,5 @@ public sealed class AppSettings
     public AppSettings Clone() => (AppSettings)MemberwiseClone();
 }
 
-public enum ImageFormat { Png, Jpeg }
+public enum ImageFormat { Png, Jpeg, Webp }
 public enum FullScreenMode { CurrentMonitor, AllMonitors }

@@ -37,7 +37,7 @@ public partial class SettingsWindow : Window
     {
         SaveFolderBox.Text = s.SaveFolder;
         // The enum values are used directly as item indices, so they must match the XAML item
-        // order: PNG then JPEG, and all monitors then monitor under cursor.
+        // order: PNG then JPEG, and monitor under cursor then all monitors.
         FormatCombo.SelectedIndex = (int)s.DefaultFormat;
         FullScreenCombo.SelectedIndex = (int)s.FullScreenMode;
         ScreenshotHistoryChk.IsChecked = s.ScreenshotHistoryEnabled;

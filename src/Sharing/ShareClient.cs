@@ -20,6 +20,9 @@ namespace BravaNo.Sharing;
 /// </summary>
 public record ShareResult(bool Success, long Id, string? PublicUrl, string? DeleteToken, string? ExpiresAt, string? Error);
 
+/// <summary>Outcome of sign-in or registration; Token and Email are set only on success.</summary>
+public record AuthResult(bool Success, string? Token, string? Email, string? Error);
+
 /// <summary>
 /// Talks to the sharing cloud API for account login and shared-screenshot upload.
 /// </summary>
