@@ -119,8 +119,6 @@ namespace BravaNo.Capture
         /// </summary>
         private int _activeHandle = -1;
 
-        // Cloud sharing is disabled until the server component it needs is available.
-        private const bool CloudSharingAvailable = false;
         /// <summary>
         /// Kept so the share flow can disable the button during an upload and restore its tint.
         /// </summary>
@@ -1137,14 +1135,14 @@ namespace BravaNo.Capture
         private static TextBlock Label(string text) => new() { Text = text, Foreground = new SolidColorBrush(Color.FromRgb(0xAA, 0xAA, 0xB0)), FontSize = 11, Margin = new Thickness(3, 4, 0, 0) };
 
         /// <summary>
-        /// Builds the action row; the share button only shows a notice, while copy and save end the
+        /// Builds the action row; the share button starts the share flow, while copy and save end the
         /// capture.
         /// </summary>
         private void BuildActionBar()
         {
             // The button is kept so its tint can be set here and its state changed during an
             // upload.
-            _shareButton = AddAction(Ico.Cloud, "Upload & Share (coming soon)", ShowShareComingSoon);
+            _shareButton = AddAction(Ico.Cloud, "Upload & Share", OnShare);
             _shareButton.Foreground = new SolidColorBrush(Color.FromRgb(0xF7, 0xD3, 0x0C));   // gold, like the highlighter
             // Copy ends the capture unconditionally, closing on a later dispatcher pass.
             AddAction(Ico.Copy, "Copy (Ctrl+C / Enter)", () => { Surface.CopyToClipboard(); CloseSoon(); });
@@ -1187,13 +1185,6 @@ namespace BravaNo.Capture
                 new Action(() => CloseSafely()));
         }
 
-        private void ShowShareComingSoon()
-        {
-            System.Windows.MessageBox.Show(this, "Upload & Share is coming soon.",
-                "BravaNo", System.Windows.MessageBoxButton.OK,
-                System.Windows.MessageBoxImage.Information);
-        }
-
         /// <summary>
         /// Share flow: asks for consent once and stores it, requires sign-in, encodes the export as
         /// PNG, uploads with a cancellable token, then either shows the link or reports the error.
@@ -1201,8 +1192,6 @@ namespace BravaNo.Capture
         /// </summary>
         private async void OnShare()
         {
-            // Legacy handler, no longer wired to a button — see ShowShareComingSoon.
-
             if (!SettingsStore.Current.ShareConsentAccepted)
             {
                 var go = System.Windows.MessageBox.Show(this,
