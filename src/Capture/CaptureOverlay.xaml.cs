@@ -243,19 +243,18 @@ namespace BravaNo.Capture
 
         /// <summary>Set the window's screen rect in PHYSICAL pixels, straight through
         /// Win32 — never through WPF's DPI math — and keep it topmost. With
-        /// <paramref name="show"/> the window is shown in the same call; otherwise it is
-        /// only moved, without activation. A warming window is parked off screen.</summary>
+        /// <paramref name="show"/> the window is also shown in the same call; either way it is
+        /// not activated. A warming window is parked off screen.</summary>
         private void ApplyBounds(bool show)
         {
             // Coordinates are device pixels taken straight from _virtualBounds, so a window
-            // spanning monitors with different scaling still covers the captured area exactly. The
-            // show path passes only SWP_SHOWWINDOW, while the move-only path passes
-            // SWP_NOACTIVATE.
+            // spanning monitors with different scaling still covers the captured area exactly. Both
+            // paths pass SWP_NOACTIVATE, leaving activation to BeginCapture and ActivateOnLoad.
             NativeMethods.SetWindowPos(new WindowInteropHelper(this).Handle, HWND_TOPMOST,
                 _warming ? OffscreenCoordinate : _virtualBounds.X,
                 _warming ? OffscreenCoordinate : _virtualBounds.Y,
                 _virtualBounds.Width, _virtualBounds.Height,
-                show ? 0x0040u /* SWP_SHOWWINDOW */ : 0x0010u /* SWP_NOACTIVATE */);
+                (show ? 0x0040u /* SWP_SHOWWINDOW */ : 0u) | 0x0010u /* SWP_NOACTIVATE */);
         }
 
         /// <summary>True when the captured area covers more than one monitor.</summary>

@@ -100,9 +100,10 @@ public static class ClipboardHistoryManager
             (_pendingSave = Task.Run(() => ImageIO.Save(img, item.ImagePath, ImageFormat.Png, 92)))
                 .ContinueWith(t =>
                 {
-                    // The Contains check skips items already removed meanwhile by Delete, Clear or
-                    // the size cap.
-                    if (t.IsFaulted && _items.Contains(item)) Delete(item);
+                    // An item already removed meanwhile by Delete, Clear or the size cap found no
+                    // file to remove then, so the file just written is removed here.
+                    if (!_items.Contains(item)) TryDelete(item.ImagePath);
+                    else if (t.IsFaulted) Delete(item);
                     MemoryRelief.Schedule();
                 }, ui);
             return;

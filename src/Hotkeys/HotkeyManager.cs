@@ -129,7 +129,8 @@ public sealed class HotkeyManager
             return false;
         }
         // Key names follow the WPF Key enum, ignoring case: "s" becomes Key.S and "F5" becomes
-        // Key.F5.
+        // Key.F5. A lone digit names its key, so "1" becomes Key.D1 and not the enum value 1.
+        if (keyPart.Length == 1 && char.IsAsciiDigit(keyPart[0])) keyPart = "D" + keyPart;
         if (!Enum.TryParse<Key>(keyPart, ignoreCase: true, out var key))
         {
             return false;

@@ -193,6 +193,24 @@ public partial class SettingsWindow : Window
             return;
         }
 
+        var saveFolder = string.IsNullOrWhiteSpace(SaveFolderBox.Text)
+            ? AppPaths.DefaultScreenshotsFolder
+            : SaveFolderBox.Text.Trim();
+        try
+        {
+            // Creating the folder here checks that it is usable; on failure the method returns
+            // before anything is saved or signed out, so none of the window's other edits are kept
+            // either.
+            Directory.CreateDirectory(saveFolder);
+        }
+        catch
+        {
+            // Keep the previous folder if the new one can't be created.
+            MessageBox.Show(this, "That save folder could not be created. Please choose another.",
+                "BravaNo", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+
         // Changing servers invalidates the sign-in for the old one, so cancel that sign-in with its
         // server instead of leaving it dangling until it expires.
         if (AccountStore.IsLoggedIn && ServerUrlPolicy.IsDifferentServer(server, SettingsStore.Current.ShareServerUrl))
@@ -203,9 +221,7 @@ public partial class SettingsWindow : Window
         }
 
         var updated = SettingsStore.Current.Clone();
-        updated.SaveFolder = string.IsNullOrWhiteSpace(SaveFolderBox.Text)
-            ? AppPaths.DefaultScreenshotsFolder
-            : SaveFolderBox.Text.Trim();
+        updated.SaveFolder = saveFolder;
         // Math.Max turns the index of an unselected combo, -1, into 0, the first enum value.
         updated.DefaultFormat = (ImageFormat)Math.Max(0, FormatCombo.SelectedIndex);
         updated.FullScreenMode = (FullScreenMode)Math.Max(0, FullScreenCombo.SelectedIndex);
@@ -224,20 +240,6 @@ public partial class SettingsWindow : Window
         if (int.TryParse(ClipboardMaxBox.Text, out var maxItems))
         {
             updated.ClipboardHistoryMaxItems = Math.Clamp(maxItems, 1, 500);
-        }
-
-        try
-        {
-            // Creating the folder here checks that it is usable; on failure the method returns
-            // before anything is saved, so none of the window's other edits are kept either.
-            Directory.CreateDirectory(updated.SaveFolder);
-        }
-        catch
-        {
-            // Keep the previous folder if the new one can't be created.
-            MessageBox.Show(this, "That save folder could not be created. Please choose another.",
-                "BravaNo", MessageBoxButton.OK, MessageBoxImage.Warning);
-            return;
         }
 
         SettingsStore.Save(updated);

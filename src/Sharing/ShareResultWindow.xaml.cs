@@ -35,16 +35,18 @@ public partial class ShareResultWindow : Window
         TryCopy();
     }
 
-    private void TryCopy()
+    /// <summary>Copies the link; false when the clipboard stayed locked.</summary>
+    private bool TryCopy()
     {
-        try { ClipboardSafe.SetText(_result.PublicUrl ?? ""); }
-        catch { /* clipboard locked — the link is still readable in the box */ }
+        try { ClipboardSafe.SetText(_result.PublicUrl ?? ""); return true; }
+        catch { /* clipboard locked — the link is still readable in the box */ return false; }
     }
 
     private void OnCopy(object sender, RoutedEventArgs e)
     {
-        TryCopy();
-        StatusText.Text = "Link copied to clipboard.";
+        StatusText.Text = TryCopy()
+            ? "Link copied to clipboard."
+            : "Could not copy the link: the clipboard is in use. Copy it from the box instead.";
     }
 
     private void OnOpen(object sender, RoutedEventArgs e)
