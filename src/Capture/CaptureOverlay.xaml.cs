@@ -162,7 +162,7 @@ namespace BravaNo.Capture
         /// <summary>
         /// Example: a 3840-px-wide snapshot stretched over a 1920-DIP-wide window gives 0.5.
         /// </summary>
-        private double _scale = 1.0; // device px per DIP for the captured snapshot
+        private double _scale = 1.0; // DIPs per device pixel of the captured snapshot
 
         /// <summary>Monitor rects in this overlay's DIP space.</summary>
         private readonly List<System.Windows.Rect> _monitors = new();
@@ -360,14 +360,14 @@ namespace BravaNo.Capture
             _monitors.Clear();
             // DIPs per device pixel of the capture bounds. Example: bounds 3840 px wide in a
             // 1920-DIP window give 0.5, so a monitor starting at device x 1920 maps to DIP x 960.
-            double dpT = ActualWidth > 0 ? ActualWidth / _virtualBounds.Width : 1.0;
+            double dipsPerPixel = ActualWidth > 0 ? ActualWidth / _virtualBounds.Width : 1.0;
             foreach (var m in ScreenCapture.MonitorBounds())
             {
                 // Monitor rects are clipped to the overlay; a monitor outside the captured area
                 // gives an empty rect.
                 var r = Rect.Intersect(WholeOverlay, new Rect(
-                    (m.X - _virtualBounds.X) * dpT, (m.Y - _virtualBounds.Y) * dpT,
-                    m.Width * dpT, m.Height * dpT));
+                    (m.X - _virtualBounds.X) * dipsPerPixel, (m.Y - _virtualBounds.Y) * dipsPerPixel,
+                    m.Width * dipsPerPixel, m.Height * dipsPerPixel));
                 // Only monitors with a visible area are kept, so later lookups see only monitors
                 // that intersect the capture.
                 if (!r.IsEmpty && r.Width > 0 && r.Height > 0) _monitors.Add(r);
@@ -560,23 +560,23 @@ namespace BravaNo.Capture
             DimRect.Opacity = 0.85;             // the dim backdrop behind the image
             HintLabel.Visibility = Visibility.Collapsed;
 
-            var h = MonitorUnderCursor();       // whole image in the usable area of that monitor
+            var monitor = MonitorUnderCursor(); // whole image in the usable area of that monitor
             // Fits the image into 95% of the monitor without ever enlarging it. Example: a
             // 4000x3000 image on a 1920x1080 monitor gives min(1824/4000, 1026/3000) = 0.342,
             // shown as 1368x1026 DIPs.
-            _scale = Math.Min(1.0, Math.Min(h.Width * EditFitFraction / _snapshot.PixelWidth,
-                                            h.Height * EditFitFraction / _snapshot.PixelHeight));
+            _scale = Math.Min(1.0, Math.Min(monitor.Width * EditFitFraction / _snapshot.PixelWidth,
+                                            monitor.Height * EditFitFraction / _snapshot.PixelHeight));
             Surface.SetDisplayScale(_scale);
             double w = _snapshot.PixelWidth * _scale;
-            double hh = _snapshot.PixelHeight * _scale;
+            double h = _snapshot.PixelHeight * _scale;
             // Centres the image on that monitor; later DIP-to-pixel conversions subtract this
             // origin.
-            _origin = new System.Windows.Point(h.X + (h.Width - w) / 2, h.Y + (h.Height - hh) / 2);
+            _origin = new System.Windows.Point(monitor.X + (monitor.Width - w) / 2, monitor.Y + (monitor.Height - h) / 2);
             Canvas.SetLeft(Surface, _origin.X);
             Canvas.SetTop(Surface, _origin.Y);
             // Called while _editing is still false, so this sets the selection and clip;
             // EnterEditMode then places the handles and bars.
-            UpdateSelectionVisual(new Rect(_origin.X, _origin.Y, w, hh));   // draws the handles too
+            UpdateSelectionVisual(new Rect(_origin.X, _origin.Y, w, h));   // draws the handles too
             EnterEditMode();
         }
 
