@@ -1245,7 +1245,7 @@ namespace BravaNo.Capture
             // The capture ended during the upload, so the window is not updated.
             if (_finished)
             {
-                if (result.Success) client.DeleteAsync(token, result.Id!);   // the overlay went away meanwhile (Alt+Tab, second hotkey, …) — don't pin an orphaned row
+                if (result.Success) client.DeleteAsync(token, result.Id);   // the overlay went away meanwhile (Alt+Tab, second hotkey, …) — don't pin an orphaned row
                 return;
             }
             if (_shareButton is not null) _shareButton.IsEnabled = true;

@@ -17,9 +17,8 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using BravaNo.Clipboard;
+using BravaNo.Settings;
 using BravaNo.Storage;
-
-using SavedSettings = BravaNo.Settings.SettingsStore;
 
 namespace BravaNo.Editor;
 
@@ -399,7 +398,7 @@ public partial class AnnotationSurface
         Status?.Invoke("Selected  •  drag to move  •  Delete to remove");
         // Guarantees a TranslateTransform, since move and undo both work by changing its X and Y.
         if (hit.RenderTransform is not TranslateTransform) hit.RenderTransform = new TranslateTransform();
-        var t = ((TranslateTransform)hit.RenderTransform);
+        var t = (TranslateTransform)hit.RenderTransform;
         _origX = t.X; _origY = t.Y;
         _moveStart = pt;
         _isMoving = true;
@@ -624,7 +623,7 @@ public partial class AnnotationSurface
 
     public bool SaveToDefaultLocation()
     {
-        var settings = SavedSettings.Current;
+        var settings = SettingsStore.Current;
         try
         {
             // The path comes from the saved folder and format; the exported image is saved, then
@@ -645,7 +644,7 @@ public partial class AnnotationSurface
 
     public bool SaveAsDialog(Window? owner)
     {
-        var settings = SavedSettings.Current;
+        var settings = SettingsStore.Current;
         var dlg = new Microsoft.Win32.SaveFileDialog
         {
             Filter = "PNG image (*.png)|*.png|JPEG image (*.jpg)|*.jpg|WebP image (*.webp)|*.webp",
